@@ -1,17 +1,32 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Xml.Linq;
 using Xunit;
 
 namespace SetProxy.Tests
 {
-    // Each test runs the built SetProxy.exe under mono with HOME at a folder of its own,
+    // Each test runs the built SetProxy.exe under mono with HOME at its own copy of stubs/home,
     // so Mono's registry is the test's own.
     public class ProgramTests : IDisposable
     {
+        const string Settings = ".mono/registry/CurrentUser/software/microsoft/windows/currentversion/internet settings";
         static readonly string Root = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
+        static readonly string Seed = Path.Combine(Root, "stubs/home");
         static readonly string Exe = Path.Combine(Root, "src/bin", new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name, "net48/SetProxy.exe");
         readonly string home = Directory.CreateTempSubdirectory("setproxy-test-").FullName;
+
+        public ProgramTests()
+        {
+            foreach (var file in Directory.GetFiles(Seed, "*", SearchOption.AllDirectories))
+            {
+                var copy = Path.Combine(home, Path.GetRelativePath(Seed, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy)!);
+                File.Copy(file, copy);
+            }
+        }
 
         public void Dispose() => Directory.Delete(home, true);
 
@@ -27,6 +42,23 @@ namespace SetProxy.Tests
             return (process.ExitCode, stderr);
         }
 
+        // Mono keeps a key's values in values.xml: one <value name type> each, byte arrays in base64.
+        static Dictionary<string, string> Values(string home, string key) =>
+            XDocument.Load(Path.Combine(home, key, "values.xml")).Root!.Elements("value")
+                .ToDictionary(v => (string)v.Attribute("name")!, v => v.Value);
+
+        static Dictionary<string, byte[]> Connections(string home) =>
+            Values(home, Settings + "/connections").ToDictionary(v => v.Key, v => Convert.FromBase64String(v.Value));
+
+        static void AssertSharedEntriesAsSeeded(Dictionary<string, byte[]> connections)
+        {
+            Assert.Equal(Connections(Seed)["DefaultConnectionSettings"], connections["DefaultConnectionSettings"]);
+            Assert.Equal(Connections(Seed)["SavedLegacySettings"], connections["SavedLegacySettings"]);
+        }
+
+        static List<byte[]> PerConnection(Dictionary<string, byte[]> connections) =>
+            connections.Where(c => c.Key != "DefaultConnectionSettings" && c.Key != "SavedLegacySettings").Select(c => c.Value).ToList();
+
         [Fact]
         public void BadArgumentsFailBeforeAnySettingIsTouched()
         {
@@ -39,6 +71,23 @@ namespace SetProxy.Tests
                 Assert.NotEqual(0, exit);
                 Assert.Contains(exception, stderr);
             }
+            foreach (var file in Directory.GetFiles(Seed, "*", SearchOption.AllDirectories))
+                Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(home, Path.GetRelativePath(Seed, file))));
+        }
+
+        [Fact]
+        public void ZeroTurnsTheProxyOff()
+        {
+            Run("1", "127.0.0.1", "8080");
+            Assert.Equal(0, Run("0").exit);
+
+            var settings = Values(home, Settings);
+            Assert.Equal("0", settings["ProxyEnable"]);
+            Assert.Equal(":", settings["ProxyServer"]);
+            var connections = Connections(home);
+            Assert.Equal(2, PerConnection(connections).Count);
+            Assert.All(PerConnection(connections), blob => Assert.Equal(1, blob[8]));
+            AssertSharedEntriesAsSeeded(connections);
         }
     }
 }
