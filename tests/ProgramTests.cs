@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Xml.Linq;
 using Xunit;
 
@@ -73,6 +74,25 @@ namespace SetProxy.Tests
             }
             foreach (var file in Directory.GetFiles(Seed, "*", SearchOption.AllDirectories))
                 Assert.Equal(File.ReadAllText(file), File.ReadAllText(Path.Combine(home, Path.GetRelativePath(Seed, file))));
+        }
+
+        [Fact]
+        public void OneTurnsTheProxyOnInEveryConnection()
+        {
+            Assert.Equal(0, Run("1", "127.0.0.1", "8080").exit);
+
+            var settings = Values(home, Settings);
+            Assert.Equal("1", settings["ProxyEnable"]);
+            Assert.Equal("127.0.0.1:8080", settings["ProxyServer"]);
+            var connections = Connections(home);
+            Assert.Equal(2, PerConnection(connections).Count);
+            foreach (var blob in PerConnection(connections))
+            {
+                Assert.Equal(3, blob[8]);
+                Assert.Equal(14, blob[12]);
+                Assert.Equal(Encoding.ASCII.GetBytes("127.0.0.1:8080"), blob[16..30]);
+            }
+            AssertSharedEntriesAsSeeded(connections);
         }
 
         [Fact]
