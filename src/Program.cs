@@ -73,15 +73,15 @@ namespace SetProxy
                     {
                         byte[] old_value = (byte[])registry.GetValue(keyName);
 
-                        // new_value is the same array as old_value, so the blob read from the
-                        // registry is edited in place.
-                        byte[] new_value = old_value;       //新的设置
                         // In each connection blob, offset 8 holds the flags, offset 12 the proxy
-                        // string length, and the proxy characters start at offset 16.
+                        // string length, and the proxy characters start at offset 16. new_value is
+                        // resized to the new string, and what follows the old string is kept.
+                        int old_length = BitConverter.ToInt32(old_value, 12);
+                        byte[] new_value = new byte[old_value.Length - old_length + ip_port.Length];       //新的设置
+                        Array.Copy(old_value, new_value, 16);
+                        Array.Copy(old_value, 16 + old_length, new_value, 16 + ip_port.Length, old_value.Length - 16 - old_length);
                         new_value[8] = 3;                   //3 为直连或者代理
-                        // The length is written as a single byte here, so only the low 8 bits of
-                        // ip_port.Length are stored.
-                        new_value[12] = (byte)ip_port.Length;   //长度
+                        BitConverter.GetBytes(ip_port.Length).CopyTo(new_value, 12);   //长度
                         for (int i = 0; i < ip_port.Length; i++)
                         {
                             // Asc returns the character code minus 65536, and the byte cast keeps

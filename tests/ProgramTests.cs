@@ -57,8 +57,8 @@ namespace SetProxy.Tests
             Assert.Equal(Connections(Seed)["SavedLegacySettings"], connections["SavedLegacySettings"]);
         }
 
-        static List<byte[]> PerConnection(Dictionary<string, byte[]> connections) =>
-            connections.Where(c => c.Key != "DefaultConnectionSettings" && c.Key != "SavedLegacySettings").Select(c => c.Value).ToList();
+        static Dictionary<string, byte[]> PerConnection(Dictionary<string, byte[]> connections) =>
+            connections.Where(c => c.Key != "DefaultConnectionSettings" && c.Key != "SavedLegacySettings").ToDictionary(c => c.Key, c => c.Value);
 
         [Fact]
         public void BadArgumentsFailBeforeAnySettingIsTouched()
@@ -79,20 +79,23 @@ namespace SetProxy.Tests
         [Fact]
         public void OneTurnsTheProxyOnInEveryConnection()
         {
-            Assert.Equal(0, Run("1", "127.0.0.1", "8080").exit);
-
-            var settings = Values(home, Settings);
-            Assert.Equal("1", settings["ProxyEnable"]);
-            Assert.Equal("127.0.0.1:8080", settings["ProxyServer"]);
-            var connections = Connections(home);
-            Assert.Equal(2, PerConnection(connections).Count);
-            foreach (var blob in PerConnection(connections))
+            // The second proxy is shorter than the first: each entry is resized to it, and what
+            // follows the proxy string stays as seeded.
+            foreach (var (ip, port) in new[] { ("127.0.0.1", "8080"), ("localhost", "80") })
             {
-                Assert.Equal(3, blob[8]);
-                Assert.Equal(14, blob[12]);
-                Assert.Equal(Encoding.ASCII.GetBytes("127.0.0.1:8080"), blob[16..30]);
+                Assert.Equal(0, Run("1", ip, port).exit);
+
+                var settings = Values(home, Settings);
+                Assert.Equal("1", settings["ProxyEnable"]);
+                Assert.Equal(ip + ":" + port, settings["ProxyServer"]);
+                var connections = Connections(home);
+                Assert.Equal(2, PerConnection(connections).Count);
+                var proxy = Encoding.ASCII.GetBytes(ip + ":" + port);
+                foreach (var (name, seeded) in PerConnection(Connections(Seed)))
+                    Assert.Equal(seeded[..8].Concat(new byte[] { 3, 0, 0, 0 }).Concat(BitConverter.GetBytes(proxy.Length))
+                        .Concat(proxy).Concat(seeded[16..]), connections[name]);
+                AssertSharedEntriesAsSeeded(connections);
             }
-            AssertSharedEntriesAsSeeded(connections);
         }
 
         [Fact]
@@ -106,7 +109,7 @@ namespace SetProxy.Tests
             Assert.Equal(":", settings["ProxyServer"]);
             var connections = Connections(home);
             Assert.Equal(2, PerConnection(connections).Count);
-            Assert.All(PerConnection(connections), blob => Assert.Equal(1, blob[8]));
+            Assert.All(PerConnection(connections).Values, blob => Assert.Equal(1, blob[8]));
             AssertSharedEntriesAsSeeded(connections);
         }
     }
