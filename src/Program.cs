@@ -96,11 +96,13 @@ namespace SetProxy
 
                     }
                 }
+                registry.Close();
                 UseInternetSetOption();
             }
-            catch
+            catch (Exception e)
             {
-
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
         }
 
@@ -130,11 +132,13 @@ namespace SetProxy
                         registry.SetValue(keyName, bytes, RegistryValueKind.Binary);
                     }
                 }
+                registry.Close();
                 UseInternetSetOption();
             }
-            catch
+            catch (Exception e)
             {
-
+                Console.Error.WriteLine(e.Message);
+                Environment.ExitCode = 1;
             }
         }
 
