@@ -24,11 +24,7 @@ namespace SetProxy
 
         public static int Asc(string s)
         {
-            int num = Convert.ToInt32(s[0]);
-            string str = Convert.ToString(num, 16).ToString();
-            str = Convert.ToString(num, 10).ToString();
-            num = int.Parse(str) - 65536;
-            return num;
+            return Convert.ToInt32(s[0]) - 65536;
         }
 
         private static void OpenIEProxy(String ip, String port)
