@@ -10,7 +10,7 @@ namespace SetProxy
         private static Boolean CanUseInternetSetOption = true;
         [DllImport("wininet", EntryPoint = "InternetSetOption", CharSet = CharSet.Auto, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
 
-        public static extern Boolean InternetSetOption(Int32 hInternet, Int32 dmOption, IntPtr lpBuffer, Int32 dwBufferLength);
+        public static extern Boolean InternetSetOption(Int32 hInternet, Int32 dwOption, IntPtr lpBuffer, Int32 dwBufferLength);
         private static void UseInternetSetOption()
         {
             if (CanUseInternetSetOption)
